@@ -1,0 +1,1 @@
+// Stand-in for the mod's client script, installed from payload/.

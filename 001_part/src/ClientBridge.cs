@@ -90,7 +90,7 @@ class ClientBridge {
                                 string receipt = Path.Combine(backup, "receipt.json");
                                 // Files is empty because this check changes no game files; the
                                 // settings hash records the state that was verified.
-                                File.WriteAllText(receipt, json.Serialize(new { Game = gamePath, Status = "InstalledVerified", SettingsSha256 = hash, Files = new object[0] }));
+                                File.WriteAllText(receipt, json.Serialize(new { Game = gamePath, State = "InstalledVerified", SettingsHash = hash, Files = new object[0] }));
                                 // last-install.json is written after the receipt so it never
                                 // points at a receipt that does not exist yet.
                                 File.WriteAllText(latestPath, json.Serialize(new { Game = gamePath, Receipt = receipt }));

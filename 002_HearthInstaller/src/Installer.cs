@@ -22,7 +22,7 @@ namespace HearthInstaller {
             Row("SKSE 2.3.1 folder (contains skse64_loader.exe)", skse, 175, true);
             Row("Address Library v13 extracted folder", address, 245, true);
             Row("Server address", server, 315, false); server.Width = 460; server.Text = "203.0.113.10";
-            Controls.Add(new Label { Text = "Your offline player ID", Left = 520, Top = 315, Width = 240, Height = 24 });
+            var idLabel = new Label { Text = "Your offline player ID", Left = 520, Top = 315, Width = 240, Height = 24 }; Controls.Add(idLabel); idLabel.BringToFront();
             profile.SetBounds(520, 340, 240, 28); Controls.Add(profile);
             Controls.Add(new Label { Text = "Use an unused ID agreed with the owner; 1 belongs to the owner. Keep your ID for later logins.", Left = 26, Top = 377, Width = 748, Height = 28 });
             disable.Text = "Back up and disable Engine Fixes and Crash Logger for this test"; disable.SetBounds(26, 410, 750, 30); disable.Checked = true; Controls.Add(disable);

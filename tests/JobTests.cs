@@ -47,10 +47,8 @@ public class JobTests : IDisposable {
     string Snapshot() { return string.Join("\n", Directory.GetFiles(Game, "*", SearchOption.AllDirectories).OrderBy(f => f).Select(f => f + " " + Engine.Hash(f))); }
 
     // Runs one of the built programs as its users do, under Mono, and returns its exit code and output.
-    (int Code, string Output) Run(string exe, params string[] args) {
-        var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "'" + a + "'"))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.EnvironmentVariables["XDG_DATA_HOME"] = Data;
-        using (var p = Process.Start(start)) {
+    static (int Code, string Output) Run(string exe, params string[] args) {
+        using (var p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(a => "'" + a + "'"))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })) {
             var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
             p.WaitForExit();
             return (p.ExitCode, output.Trim());

@@ -42,7 +42,7 @@ public class JobTests : IDisposable {
 
     string Trace { get { return Path.Combine(Game, "skse64_loader-started.txt"); } }
 
-    string Install() { return Engine.Install(Engine.Plan(Game, Skse, Address, "127.0.0.1", 2, true), Game, delegate { }); }
+    void Install() { Engine.Install(Engine.Plan(Game, Skse, Address, "127.0.0.1", 2, true), Game, delegate { }); }
 
     string Snapshot() { return string.Join("\n", Directory.GetFiles(Game, "*", SearchOption.AllDirectories).OrderBy(f => f).Select(f => f + " " + Engine.Hash(f))); }
 
@@ -216,7 +216,7 @@ public class JobTests : IDisposable {
                 Assert.EndsWith("Choose the Skyrim folder containing SkyrimSE.exe.", check(""));
                 Assert.Contains("Installed file is missing: ", check(Game));
                 // Installed with its own state folder, so last-install.json doesn't point at this game.
-                Engine.StateRoot = Path.Combine(Temp, "installer-state"); Install(); Engine.StateRoot = Path.Combine(Data, "HearthAndHold", "Installer");
+                var state = Engine.StateRoot; Engine.StateRoot = Path.Combine(Temp, "installer-state"); Install(); Engine.StateRoot = state;
                 var settings = File.ReadAllText(Settings);
                 File.WriteAllText(Settings, "{\"master\":\"key\"}");
                 Assert.EndsWith("Signed-in settings require their original receipt. Repair this client before Play.", check(Game));

@@ -72,9 +72,14 @@ public class JobTests : IDisposable {
     }
 
     [Fact]
-    public void WindowFillsTheGameFolderFromTheLastInstall() {
+    public void WindowFillsTheGameFolderFromTheLastInstallAndShowsThePlayerIdLabel() {
         Install();
-        using (var w = new Window()) Assert.Equal(Game, Get<TextBox>(w, "game").Text);
+        using (var w = new Window()) {
+            Assert.Equal(Game, Get<TextBox>(w, "game").Text);
+            // The wide server address label must not paint over the player ID label beside it.
+            Func<string, int> depth = text => w.Controls.GetChildIndex(w.Controls.OfType<Label>().Single(l => l.Text == text));
+            Assert.True(depth("Your offline player ID") < depth("Server address"));
+        }
     }
 
     [Fact]

@@ -47,20 +47,20 @@ class ClientBridge {
                         if (c is System.Windows.Forms.Label && c.Text == "Hearth & Hold") c.Text = "Throne";
                         if (c is System.Windows.Forms.Label && c.Text.StartsWith("Choose your game and")) c.Text = "Select Skyrim, then Check files. Download folders are only needed for Install.";
                     }
-                    var install = (System.Windows.Forms.Button)type.GetField("check", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window);
-                    install.Visible = false;
-                    // The new button takes the hidden install button's bounds so it sits in the
+                    var check = (System.Windows.Forms.Button)type.GetField("check", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window);
+                    check.Visible = false;
+                    // The new button takes the hidden check button's bounds so it sits in the
                     // same place in the layout.
-                    var quickCheck = new System.Windows.Forms.Button { Text = "Check files", Bounds = install.Bounds };
+                    var quickCheck = new System.Windows.Forms.Button { Text = "Check files", Bounds = check.Bounds };
                     var gameInput = (System.Windows.Forms.TextBox)type.GetField("game", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window);
                     var log = (System.Windows.Forms.TextBox)type.GetField("log", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window);
                     quickCheck.Click += async delegate {
                         var gamePath = gameInput.Text.Trim().Trim('"');
-                        var disabled = new Dictionary<System.Windows.Forms.Control, bool>();
+                        var wasEnabled = new Dictionary<System.Windows.Forms.Control, bool>();
                         // Every control's prior Enabled state is saved so the finally block
                         // restores it exactly, rather than enabling controls that started
                         // disabled.
-                        foreach (System.Windows.Forms.Control c in window.Controls) { disabled[c] = c.Enabled; c.Enabled = false; }
+                        foreach (System.Windows.Forms.Control c in window.Controls) { wasEnabled[c] = c.Enabled; c.Enabled = false; }
                         try {
                             if (string.IsNullOrWhiteSpace(gamePath) || !Path.IsPathRooted(gamePath) || !File.Exists(Path.Combine(gamePath, "SkyrimSE.exe"))) throw new Exception("Choose the Skyrim folder containing SkyrimSE.exe.");
                             log.Text = "Checking installed Skyrim, Script Extender, Address Library and client files...";
@@ -102,7 +102,7 @@ class ClientBridge {
                             // instead of the generic wrapper text.
                             var failure = e is TargetInvocationException ? e.InnerException : e;
                             log.AppendText(Environment.NewLine + failure.Message);
-                        } finally { foreach (var state in disabled) state.Key.Enabled = state.Value; }
+                        } finally { foreach (var state in wasEnabled) state.Key.Enabled = state.Value; }
                     };
                     window.Controls.Add(quickCheck);
                     window.Controls.Add(new System.Windows.Forms.Label { Text = "Return to Throne to play your selected server.", Left = 355, Top = 457, Width = 400, Height = 35 });
@@ -110,7 +110,7 @@ class ClientBridge {
                     System.Windows.Forms.Application.Run(window);
                     // The game folder is read after the window closes, so the JSON reports
                     // whatever was last entered, whether or not a check passed.
-                    var game = ((System.Windows.Forms.TextBox)type.GetField("game", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(window)).Text.Trim().Trim('"');
+                    var game = gameInput.Text.Trim().Trim('"');
                     Console.WriteLine(json.Serialize(new { ok = true, game = game }));
                 }
             } else {
@@ -125,8 +125,8 @@ class ClientBridge {
         } catch (Exception e) {
             // Same unwrapping as in the click handler, so callers reading the JSON see the
             // engine's message.
-            var actual = e is TargetInvocationException ? e.InnerException : e;
-            Console.WriteLine(json.Serialize(new { ok = false, error = actual.Message }));
+            var failure = e is TargetInvocationException ? e.InnerException : e;
+            Console.WriteLine(json.Serialize(new { ok = false, error = failure.Message }));
             return 1;
         }
     }

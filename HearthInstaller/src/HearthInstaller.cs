@@ -73,7 +73,7 @@ internal static class Engine {
   if (string.IsNullOrWhiteSpace(relative) || Path.IsPathRooted(relative) || relative.Contains(":")) throw new Exception("Invalid relative file path.");
   // The trailing separator on r makes the prefix check match whole folder names, so "C:\Games2\x"
   // is not accepted under root "C:\Games".
-  string ri = Path.GetFullPath(root), r = ri.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, f = Path.GetFullPath(Path.Combine(r, relative));
+  string r = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, f = Path.GetFullPath(Path.Combine(r, relative));
   if (!f.StartsWith(r, StringComparison.OrdinalIgnoreCase)) throw new Exception("File path leaves its selected folder.");
   // Walks from the target's folder up to the root, rejecting any existing parent that is a reparse
   // point, because a link could send the write outside the checked root.
